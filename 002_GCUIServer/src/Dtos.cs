@@ -6,11 +6,6 @@ namespace GC.UI.Server;
 public sealed record UpdateCheckDto(string Outcome, string Message, int UpdatedModels, IReadOnlyList<string> ModelNames,
     string? LauncherMessage, string? Error, string? LauncherLatest, string? SourceName, IReadOnlyList<LatencyDto> Latency);
 
-// --- Contributors ----------------------------------------------------------
-
-/// <summary>A project contributor with their contribution count and profile picture.</summary>
-public sealed record ContributorDto(string Name, int Contributions, string AvatarUrl);
-
 // --- Auth ------------------------------------------------------------------
 
 /// <summary>Account registration with an optional captcha answer.</summary>

@@ -10,4 +10,9 @@ public interface IModelRuntime : IDisposable
     /// Host 在加载模型后调用，传入宿主上下文
     /// </summary>
     void Prepare(IModelContext context) { }
+
+    /// <summary>
+    /// Host 在 Prepare 之后于 UI 线程调用，返回模型的界面
+    /// </summary>
+    Avalonia.Controls.Control CreateView(IModelContext context);
 }

@@ -16,6 +16,9 @@ public enum ManifestTrust
 
     /// <summary>清单体积超限。</summary>
     Oversize,
+
+    /// <summary>清单没有签名。</summary>
+    Unsigned,
 }
 
 /// <summary>

@@ -2,17 +2,6 @@ using GC.Models;
 
 namespace GC.Services;
 
-/// <summary>
-/// Records whether a manifest's signature was checked and what the check found.
-/// </summary>
-public enum ManifestTrust
-{
-    Verified,
-    Skipped,
-    Unsigned,
-    Invalid
-}
-
 public enum UpdateOutcome
 {
     NoChange,
