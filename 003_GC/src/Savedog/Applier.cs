@@ -85,14 +85,14 @@ internal sealed class Applier
 
         // 验签失败绝不静默放行：申请要求验签却失败，拒绝应用。
         if (verification.Trust == ManifestTrust.Invalid
-            || (verification.IsRejected && requireSignature))
+            || (!verification.IsTrusted && requireSignature))
         {
             _log.Error($"清单验签失败（{verification.Trust}）：{verification.Error}",
                 $"Manifest signature check failed ({verification.Trust}): {verification.Error}");
             return Refuse(updateDir, request, verification);
         }
 
-        if (verification.IsRejected)
+        if (!verification.IsTrusted)
             _log.Warn("清单未签名，按调用方要求放行：" + verification.Error,
                 "Manifest is unsigned; continuing as requested: " + verification.Error);
 
@@ -377,7 +377,7 @@ internal sealed class Applier
 
     private static int MainExecutablePriority(string fileName)
     {
-        if (!fileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+        if (!fileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && (OperatingSystem.IsWindows() || fileName != "GC"))
             return 0;
         if (VersionedExePattern.IsMatch(fileName))
             return 110;
