@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using GC.Core;
 
 namespace GC.Services;
 
@@ -37,9 +36,9 @@ public sealed class DirectoryRemote : IModelRemote
         if (!File.Exists(path)) return Task.FromResult<RepoVersion?>(null);
         var json = File.ReadAllText(path);
         _rawManifest = json;
-        var result = Core.ManifestLoader.Parse(json, out var verification);
+        var result = ManifestLoader.Parse(json, out var verification);
         // A failed signature check is only logged. The parsed result is still returned.
-        if (verification.Trust is Core.ManifestTrust.NotTrusted or Core.ManifestTrust.TamperedOrInconsistent)
+        if (verification.Trust is ManifestTrust.Unsigned or ManifestTrust.Invalid)
             Console.Error.WriteLine($"[directory] 清单验签失败({verification.Trust}): {verification.Error}");
         // A blank launcher version keeps the earlier value.
         if (result is not null && !string.IsNullOrWhiteSpace(result.Launcher.Version))
@@ -94,7 +93,7 @@ public sealed class DirectoryRemote : IModelRemote
         // Candidates that fall outside the root are skipped, so one bad candidate does not stop
         // the search. The order is explicit candidates, then a guess from the dist folders, then
         // the manifest url.
-        foreach (var candidate in Core.LauncherArtifacts.CandidateFiles(package.Rid, package.Dir, package.Path, package.Name, _launcherVersion))
+        foreach (var candidate in LauncherArtifacts.CandidateFiles(package.Rid, package.Dir, package.Path, package.Name, _launcherVersion))
         {
             string fullPath;
             try { fullPath = SafePath(candidate); }
@@ -184,7 +183,7 @@ public sealed class DirectoryRemote : IModelRemote
     {
         // 启动器 zip 的发布文件名常为 GC.App-<版本>-win-x64.zip，而清单 Wp.dir 可以稳定地为 .
         // 因此这里逐个查看候选目录，并用版本/RID 选择唯一候选。
-        foreach (var directory in Core.LauncherArtifacts.CandidateDirs(package.Rid, package.Dir))
+        foreach (var directory in LauncherArtifacts.CandidateDirs(package.Rid, package.Dir))
         {
             string full;
             try { full = SafePath(directory); }
@@ -196,7 +195,7 @@ public sealed class DirectoryRemote : IModelRemote
                 // The first zip whose name matches the version and RID wins. If a directory holds
                 // several zips and none match, the search moves on to the next directory.
                 foreach (var zip in zips)
-                    if (Core.LauncherArtifacts.LooksLikePackage(Path.GetFileName(zip), _launcherVersion, package.Rid))
+                    if (LauncherArtifacts.LooksLikePackage(Path.GetFileName(zip), _launcherVersion, package.Rid))
                         return zip;
                 // 只有一个 zip 时即使 rid/版本写法略有不同也沿用旧的回退。
                 if (zips.Length == 1) return zips[0];

@@ -36,7 +36,7 @@ public sealed partial class DownloadJob : ObservableObject, IDownloadJob
 
     public bool IsActive => State is DownloadState.Queued or DownloadState.Running;
     public bool CanRetry => State is DownloadState.Failed or DownloadState.Canceled;
-    public bool IsDone => State == DownloadState.Done;
+    public bool IsDone => State == DownloadState.Completed;
 
     public void RefreshText()
     {
@@ -44,7 +44,7 @@ public sealed partial class DownloadJob : ObservableObject, IDownloadJob
         {
             DownloadState.Queued => L.I["dl.status.queued"],
             DownloadState.Running => L.I["dl.status.downloading"],
-            DownloadState.Done => L.I["dl.status.done"],
+            DownloadState.Completed => L.I["dl.status.done"],
             DownloadState.Failed => L.I["dl.status.failed"],
             _ => L.I["dl.status.canceled"]
         };
@@ -119,7 +119,7 @@ public sealed class DownloadCenter : IDownloadCenter
             await ModelInstaller.InstallAsync(job.Model, _paths.ModelRoot, progress, job.Cts.Token)
                 .ConfigureAwait(true);
             job.Progress = 1d;
-            job.State = DownloadState.Done;
+            job.State = DownloadState.Completed;
             _repository.NotifyChanged();
             Installed?.Invoke();
         }
@@ -169,7 +169,7 @@ public sealed class DownloadCenter : IDownloadCenter
         for (var i = Jobs.Count - 1; i >= 0; i--)
         {
             var s = Jobs[i].State;
-            if (s is DownloadState.Done or DownloadState.Canceled)
+            if (s is DownloadState.Completed or DownloadState.Canceled)
                 Jobs.RemoveAt(i);
         }
     }

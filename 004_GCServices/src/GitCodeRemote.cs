@@ -120,7 +120,7 @@ public sealed partial class GitCodeRemote : IModelRemote
             if (rv is null) return null;
             if (string.IsNullOrWhiteSpace(rv.Generated)) return null;
 
-            if (v.Trust == ManifestTrust.Tampered)
+            if (v.Trust == ManifestTrust.Invalid)
             {
                 Console.Error.WriteLine("[gitcode] 清单验签失败: " + v.Error);
                 return null;

@@ -84,7 +84,7 @@ public sealed class GiteaRemote : IModelRemote
                 }
                 ManifestVerification verification;
                 RepoVersion? parsed = ManifestLoader.Parse(body, out verification);
-                if (verification.Trust == ManifestTrust.Rejected)
+                if (verification.IsRejected)
                 {
                     await Console.Error.WriteLineAsync($"[gitea] 清单验签失败: {verification.Error}");
                 }

@@ -4,8 +4,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.IO.Compression;
-using GC.Core.Application;
-using GC.Core.Models;
 
 namespace GC.Services;
 
@@ -379,7 +377,7 @@ public static class LauncherUpdater
 
             return new UpdateRunResult
             {
-                State = UpdateRunState.Applied, Version = latest,
+                State = UpdateRunState.Ready, Version = latest,
                 Message = "v" + latest + " 已暂存到 .GC/update",
                 PackageName = packageName, NewAppPath = staged
             };

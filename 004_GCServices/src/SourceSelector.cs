@@ -138,7 +138,7 @@ public sealed class SourceSelector : ISourceSelector
         {
             "gitea" => new GiteaRemote(preset),
             "github" => new GiteaRemote(preset),  // GitHub API 与 Gitea API 在 contents/releases 接口上兼容格式
-            "gitcode" => new GitCodeReleaseRemote(baseUrl: preset.HomeUrl),
+            "gitcode" => new GitCodeRemote(repository: preset.HomeUrl),
             _ => throw new InvalidOperationException($"未知的源类型: {preset.Kind}"),
         };
     }

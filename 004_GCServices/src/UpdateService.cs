@@ -1,5 +1,4 @@
 using GC.Models;
-using LanguageStrings;
 
 namespace GC.Services;
 
@@ -41,7 +40,7 @@ public sealed class UpdateService : IUpdateService
         // relaxes the signature requirement.
         var devMode = _paths.IsDevelopment && Environment.GetEnvironmentVariable("EMS_DEV_UPDATE") != "1";
         if (!force && !_settings.Current.AutoUpdateOnStartup)
-            return new UpdateResult { Outcome = UpdateOutcome.Skipped, Message = L.I["update.disabled"] };
+            return new UpdateResult { Outcome = UpdateOutcome.Disabled, Message = L.I["update.disabled"] };
 
         progress?.Report(new UpdateProgress { Value = 0.02, Message = L.I["update.checking"], Detail = _remote.DisplayName });
 
@@ -50,10 +49,10 @@ public sealed class UpdateService : IUpdateService
         // exception.
         try { remote = await _remote.GetVersionAsync(ct); }
         catch (OperationCanceledException) { throw; }
-        catch (Exception ex) { return new UpdateResult { Outcome = UpdateOutcome.Failed, Message = L.I["update.offline"], Error = ex.Message }; }
+        catch (Exception ex) { return new UpdateResult { Outcome = UpdateOutcome.Unavailable, Message = L.I["update.offline"], Error = ex.Message }; }
 
         if (remote == null)
-            return new UpdateResult { Outcome = UpdateOutcome.Failed, Message = L.I["update.noManifest"] };
+            return new UpdateResult { Outcome = UpdateOutcome.Unavailable, Message = L.I["update.noManifest"] };
 
         // ── 清单验签：未验签 / 验签失败 默认拒绝（可被 RequireSignedManifest=false 或环境变量放宽）
         var allowUnsigned = devMode || !_settings.Current.RequireSignedManifest ||
@@ -68,7 +67,7 @@ public sealed class UpdateService : IUpdateService
                 Console.Error.WriteLine($"[update] {why}，已拒绝本次更新");
                 return new UpdateResult
                 {
-                    Outcome = UpdateOutcome.Failed,
+                    Outcome = UpdateOutcome.Unavailable,
                     Message = $"{why}，已拒绝更新",
                     Error = remote.SignatureError
                 };
@@ -113,7 +112,7 @@ public sealed class UpdateService : IUpdateService
 
         progress?.Report(new UpdateProgress { Value = 1, Message = L.I["update.done"] });
         // Any error makes the outcome Partial, even if some models updated.
-        var outcome = errors.Count > 0 ? UpdateOutcome.Partial : updated.Count > 0 || launcherMessage != null ? UpdateOutcome.Updated : UpdateOutcome.NoChange;
+        var outcome = errors.Count > 0 ? UpdateOutcome.Partial : updated.Count > 0 || launcherMessage != null ? UpdateOutcome.Applied : UpdateOutcome.NoChange;
         var msg = updated.Count > 0 ? L.I.F("update.applied", updated.Count) : launcherMessage != null ? L.I["update.modelsLatest"] : devMode ? "开发态：已检查启动器，模型替换已跳过（保护仓库源码）" : L.I["update.noChange"];
         if (errors.Count > 0) msg += L.I.F("update.partial", errors.Count);
         return new UpdateResult { Outcome = outcome, Message = msg, UpdatedModels = updated.Count, ModelNames = updated, LauncherMessage = launcherMessage, Error = errors.Count > 0 ? string.Join("; ", errors) : null };

@@ -18,8 +18,8 @@ public static class CanonicalJson
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
     };
 
-    /// <summary>规范化文本；不是合法 JSON 对象时返回 null。dropSignatureField=true 时剔除顶层 signature。</summary>
-    public static byte[] Normalize(string text, bool dropSignatureField)
+    /// <summary>规范化文本；不是合法 JSON 对象时返回 null。excludeTopLevelSignature=true 时剔除顶层 signature。</summary>
+    public static byte[] Normalize(string text, bool excludeTopLevelSignature)
     {
         if (string.IsNullOrWhiteSpace(text))
         {
@@ -41,7 +41,7 @@ public static class CanonicalJson
             return null;
         }
 
-        if (dropSignatureField)
+        if (excludeTopLevelSignature)
         {
             obj.Remove("signature");
         }

@@ -45,6 +45,6 @@ internal static class SavedogJson
         // This replaces any provider already set, so Initialize must run before the first
         // serialization and only the last caller's provider stays in effect.
         GC.Services.Json.TypeInfoProvider =
-            Context;
+            type => Context.GetTypeInfo(type);
     }
 }
