@@ -11,7 +11,7 @@ namespace GC.UI.Server;
 /// <summary>
 /// GC-UI 调用的后端：只监听 127.0.0.1，每个 /api 请求都要带本会话的令牌。
 /// </summary>
-public static class BackendServer
+public static partial class BackendServer
 {
     /// <summary>建好但未启动的服务；调用方 StartAsync。</summary>
     public static WebApplication Start(string[] args, int port)
@@ -45,6 +45,14 @@ public static class BackendServer
             uiError = services.Avalonia.LastError,
             sessionProof = proof,
         }));
+        MapModelWindowRoutes(app, services);
+        MapUpdateRoutes(app, services);
         return app;
     }
+
+    /// <summary>POST /api/models/{id}/launch（BackendServer.Launch.cs）。</summary>
+    static partial void MapModelWindowRoutes(WebApplication app, AppServices services);
+
+    /// <summary>/api/update/check 与 /api/launcher/redownload（BackendServer.Update.cs）。</summary>
+    static partial void MapUpdateRoutes(WebApplication app, AppServices services);
 }
