@@ -17,4 +17,4 @@ public sealed record RemoteModelDto(string Id, string Name, string? Description,
 
 /// <summary>Zustand des Servers und ob die Oberflaeche (Avalonia) verfuegbar ist.</summary>
 public sealed record HealthDto(bool Ok, string Version, string Platform,
-    bool UiAvailable, string? UiError);
+    bool UiAvailable, string? UiError, string SessionProof);

@@ -111,7 +111,8 @@ public sealed class L : INotifyPropertyChanged
     {
         try
         {
-            using var s = AssetLoader.Open(new Uri($"avares://GC.Core/Assets/i18n/{code}.json"));
+            // 直接用标准资源加载器：后端在任何 UI 线程（和 AssetLoader 的定位器）之前就要读词条表。
+            using var s = new StandardAssetLoader().Open(new Uri($"avares://GC.Core/Assets/i18n/{code}.json"));
             using var r = new StreamReader(s);
             // 允许 // 注释和尾随逗号：词条表是人改的，别让一个标点毁掉整张表。
             return JsonSerializer.Deserialize<Dictionary<string, string>>(r.ReadToEnd(),
