@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Themes.Fluent;
 
 namespace GC.UI.Server;
 
@@ -9,6 +10,7 @@ internal sealed class HostApp : Application
     public override void Initialize()
     {
         // 不加载任何 XAML：这个 App 只用来承载模型窗口。
+        Styles.Add(new FluentTheme());
     }
 
     public override void OnFrameworkInitializationCompleted()
