@@ -151,14 +151,14 @@ public sealed class PlayerWindow : Window
         _helpButton.Click += (_, _) => ShowHelp(package, barBg, barBorder, barText, btnText, frameBg);
         var helpButton = _helpButton;
 
-        var (minButton, _) = MakeTitleButton(2, "");
-        var (maximizeButton, maximizeGlyph) = MakeTitleButton(3, "");
+        var (minButton, _) = MakeTitleButton(2, "M2,5 L8,5");
+        var (maximizeButton, maximizeGlyph) = MakeTitleButton(3, "M2.2,2.2 L7.8,2.2 L7.8,7.8 L2.2,7.8 Z");
         _maximizeGlyph = maximizeGlyph;
         _restoreGlyph = maximizeGlyph;
         _maxRestorePath = "M2.6,3.6 L7.4,3.6 L7.4,8.4 L2.6,8.4 Z "
                         + "M2.6,3.6 L2.6,1.6 L7.4,1.6 L7.4,6.4";
         _maxMaxPath = "M2.2,2.2 L7.8,2.2 L7.8,7.8 L2.2,7.8 Z";
-        var (closeBtn, _) = MakeTitleButton(4, "");
+        var (closeBtn, _) = MakeTitleButton(4, "M2,2 L8,8 M8,2 L2,8");
         minButton.Click += (_, _) => WindowState = WindowState.Minimized;
         maximizeButton.Click += (_, _) => ToggleMaximize();
         closeBtn.Click += (_, _) => _ = CloseWithAnimationAsync();
