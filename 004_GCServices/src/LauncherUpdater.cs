@@ -476,6 +476,16 @@ public static class LauncherUpdater
         if (File.Exists(savedogReq))
         {
             var savedogApply = Json.Read<SavedogRequest>(savedogReq);
+            // GC-SAVEDOG 启动新版时申请还在（健康检查通过后它才删）：申请的就是正在运行的版本，不再重复交接。
+            if (savedogApply is not null && VersionUtil.Compare(savedogApply.Version, RunningVersion) == 0) return false;
+            // GC-SAVEDOG 拒绝或失败后不删申请：它已答复过的申请不再交接（否则每次启动都只交接、不出界面）。
+            if (savedogApply is not null && SavedogLauncher.ReadState(paths) is { Status: "refused" or "failed" } state &&
+                string.CompareOrdinal(state.At, savedogApply.CreatedAt) >= 0)
+            {
+                Console.Error.WriteLine($"[update] GC-SAVEDOG 未应用这次更新（{state.Status}: {state.Message}），已清理申请");
+                try { File.Delete(savedogReq); } catch { }
+                return false;
+            }
             var savedogZip = savedogApply is null ? null : Path.Combine(paths.UpdateRoot, savedogApply.PackageZip);
             // The request counts as complete only if it parses and its zip still exists. Otherwise
             // it is deleted so the script marker path can be tried.
