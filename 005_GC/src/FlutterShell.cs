@@ -69,6 +69,9 @@ internal static class FlutterShell
                 return false;
         }
 
+        // 后端已健康：留下健康标记，GC-SAVEDOG 据此确认新版已起来。
+        StartupHealth.Mark(AppPaths.Discover().UpdateRoot);
+
         // The handler reads the static field when it runs, so once _backend is null it does
         // nothing.
         AppDomain.CurrentDomain.ProcessExit += (_, _) => StopBackend(_backend);

@@ -33,6 +33,9 @@ public sealed class LauncherTests : IDisposable
         Assert.Equal(0, code);
         Assert.Contains("200 {", output);
         Assert.Contains($"\"sessionProof\":\"{GcUiContract.DeriveSessionProof(Token)}\"", output);
+        // The health marker GC-SAVEDOG waits for after an update.
+        Assert.True(StartupHealth.Read(new AppPaths(_inst).UpdateRoot) is { Ok: true } health
+                    && health.Version == LauncherRuntimeInfo.CurrentLauncherVersion);
     }
 
     [Fact]

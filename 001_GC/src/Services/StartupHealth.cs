@@ -18,6 +18,11 @@ public static class StartupHealth
     public static HealthRecord? Read(string updateDir)
         => Json.Read<HealthRecord>(Path.Combine(updateDir, SavedogFiles.Health));
 
+    /// <summary>启动器的后端起来后写下本版本与进程号。</summary>
+    public static void Mark(string updateDir)
+        => Json.Write(Path.Combine(updateDir, SavedogFiles.Health),
+            new HealthRecord { Version = LauncherRuntimeInfo.CurrentLauncherVersion, Pid = Environment.ProcessId, Ok = true });
+
     public static void Clear(string updateDir)
     {
         try { File.Delete(Path.Combine(updateDir, SavedogFiles.Health)); } catch { }
