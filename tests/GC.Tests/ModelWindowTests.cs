@@ -20,7 +20,7 @@ namespace GC.Tests;
 /// </summary>
 public sealed class ModelWindowTests : IDisposable
 {
-    private static readonly string Repo = FindRepo();
+    private static readonly string Repo = LauncherTests.RepoRoot();
     private static readonly string Example = Path.Combine(Repo, "examples", "HelloModel");
 
     private readonly string _inst = Directory.CreateTempSubdirectory("modelwin-").FullName;
@@ -117,12 +117,5 @@ public sealed class ModelWindowTests : IDisposable
         File.Copy(Path.Combine(AppContext.BaseDirectory, "hello.dll"), Path.Combine(model, id + ".dll"));
         File.Copy(Path.Combine(Example, "data", "help.json"), Path.Combine(model, "data", "help.json"));
         return manifest;
-    }
-
-    private static string FindRepo()
-    {
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d is not null; d = d.Parent)
-            if (File.Exists(Path.Combine(d.FullName, "GC.sln"))) return d.FullName;
-        throw new DirectoryNotFoundException("GC.sln not found above the test output");
     }
 }

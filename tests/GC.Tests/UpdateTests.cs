@@ -55,7 +55,7 @@ public sealed class UpdateTests : IDisposable
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("GC_UI_TOKEN")))
             Environment.SetEnvironmentVariable("GC_UI_TOKEN", GcUiContract.NewSessionToken());
         var token = Environment.GetEnvironmentVariable("GC_UI_TOKEN")!;
-        var port = FreePort();
+        var port = LauncherTests.FreePort();
         await using var app = BackendServer.Start([], port, _paths);
         await app.StartAsync();
         using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
@@ -192,14 +192,5 @@ public sealed class UpdateTests : IDisposable
         };
         var text = doc.ToJsonString();
         File.WriteAllText(Path.Combine(Repo, "version.json"), sign ? ManifestSignature.SignDocument(text, Key, KeyId) : text);
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }
