@@ -28,6 +28,7 @@ public sealed class BackendTests : IAsyncLifetime
             File.WriteAllText(Path.Combine(dir, id + ".json"), $$"""{"id":"{{id}}","name":{"zh-CN":"模型{{id}}","en":"Model {{id}}"},"version":"1.0.0"}""");
             File.WriteAllBytes(Path.Combine(dir, id + ".model", id + ".dll"), new byte[4096]);
         }
+        File.WriteAllBytes(Path.Combine(_source, "model", "alpha", "alpha.model", "preview.png"), [0x89, 0x50, 0x4E, 0x47]);
         await Restart();
     }
 
@@ -99,6 +100,8 @@ public sealed class BackendTests : IAsyncLifetime
         Assert.All(index.GetProperty("models").EnumerateArray(), m => Assert.Equal("1.0.0", m.GetProperty("installedVersion").GetString()));
         var models = (await Call("GET", "/api/models")).Body;
         Assert.Equal(["alpha", "beta"], models.EnumerateArray().Select(m => m.GetProperty("id").GetString()));
+        Assert.Equal([0x89, 0x50, 0x4E, 0x47], await _http.GetByteArrayAsync(models[0].GetProperty("previewUrl").GetString()));
+        Assert.False(models[1].GetProperty("hasPreview").GetBoolean());
 
         Assert.Equal(HttpStatusCode.OK, (await Call("DELETE", "/api/models/alpha")).Status);
         Assert.Equal(HttpStatusCode.NotFound, (await Call("DELETE", "/api/models/alpha")).Status);
@@ -114,6 +117,28 @@ public sealed class BackendTests : IAsyncLifetime
         Assert.False(index.GetProperty("error").GetString()!.StartsWith("dl."));
         var good = await AddSource(_source);
         Assert.Equal(HttpStatusCode.NotFound, (await Call("POST", "/api/downloads", new { sourceId = good, modelId = "gamma" })).Status);
+    }
+
+    [Fact]
+    public async Task A_failed_download_stays_for_retry_until_removed()
+    {
+        // A source folder that is a link is refused by the installer.
+        var real = Path.Combine(_source, "gamma-real");
+        Directory.CreateDirectory(Path.Combine(real, "gamma.model"));
+        File.WriteAllText(Path.Combine(real, "gamma.json"), """{"id":"gamma","version":"1.0.0"}""");
+        Directory.CreateSymbolicLink(Path.Combine(_source, "model", "gamma"), real);
+        var id = await AddSource(_source);
+        await Call("POST", "/api/downloads", new { sourceId = id, modelId = "gamma" });
+        var job = (await WaitForJobs(1))[0];
+        Assert.True(job.GetProperty("canRetry").GetBoolean());
+        Assert.Equal("Failed", job.GetProperty("state").GetString());
+        Assert.False(string.IsNullOrEmpty(job.GetProperty("error").GetString()));
+
+        await Call("POST", "/api/downloads/clear");
+        Assert.Equal(HttpStatusCode.OK, (await Call("POST", "/api/downloads/gamma/retry")).Status);
+        Assert.Equal("Failed", (await WaitForJobs(1))[0].GetProperty("state").GetString());
+        Assert.Equal(HttpStatusCode.OK, (await Call("DELETE", "/api/downloads/gamma")).Status);
+        Assert.Equal(HttpStatusCode.NotFound, (await Call("POST", "/api/downloads/gamma/cancel")).Status);
     }
 
     [Fact]
@@ -170,8 +195,13 @@ public sealed class BackendTests : IAsyncLifetime
         Assert.Equal(HttpStatusCode.BadRequest, (await Call("POST", "/api/auth/sign-in")).Status);
         Assert.Equal(HttpStatusCode.BadRequest, (await Call("POST", "/api/auth/theme", new { color = "#E74C3C" })).Status);
 
+        var record = Path.Combine(_inst, ".GC", "user", "ann", "pw.yaml");
+        File.WriteAllText(record, File.ReadAllText(record).Replace("points: 10", "points: 100"));
         await Restart();
-        Assert.Equal(10, (await Call("GET", "/api/auth/me")).Body.GetProperty("points").GetInt32());
+        Assert.Equal(100, (await Call("GET", "/api/auth/me")).Body.GetProperty("points").GetInt32());
+        // A preset colour costs 50; changing again within the hour refunds 80% of it.
+        Assert.Equal(50, (await Call("POST", "/api/auth/theme", new { color = "#E74C3C" })).Body.GetProperty("account").GetProperty("points").GetInt32());
+        Assert.Equal(40, (await Call("POST", "/api/auth/theme", new { color = "#27AE60" })).Body.GetProperty("refunded").GetInt32());
         await Call("POST", "/api/auth/logout");
         Assert.Equal(HttpStatusCode.Unauthorized, (await Call("GET", "/api/auth/me")).Status);
     }
