@@ -117,7 +117,7 @@ public static partial class BackendServer
             return model is null ? Fail(L.I["未找到该模型"], 404) : Results.Ok(ToDto(downloads.Enqueue(model)));
         });
         app.MapPost("/api/downloads/{id}/cancel", (string id) => WithJob(downloads, id, downloads.Cancel));
-        app.MapPost("/api/downloads/{id}/retry", (string id) => WithJob(downloads, id, downloads.Retry));
+        app.MapPost("/api/downloads/{id}/retry", (string id) => WithJob(downloads, id, downloads.Retry, requeued: true));
         app.MapDelete("/api/downloads/{id}", (string id) => WithJob(downloads, id, downloads.Remove));
         app.MapPost("/api/downloads/clear", () =>
         {
@@ -234,12 +234,14 @@ public static partial class BackendServer
     private static IResult Fail(string message, int status = StatusCodes.Status400BadRequest)
         => Results.Json(new { error = message }, statusCode: status);
 
-    private static IResult WithJob(IDownloadCenter downloads, string id, Action<IDownloadJob> action)
+    private static IResult WithJob(IDownloadCenter downloads, string id, Action<IDownloadJob> action, bool requeued = false)
     {
-        var job = downloads.Jobs.ToArray().FirstOrDefault(j => j.Id.Equals(id, StringComparison.OrdinalIgnoreCase));
+        IDownloadJob? Find() => downloads.Jobs.ToArray().FirstOrDefault(j => j.Id.Equals(id, StringComparison.OrdinalIgnoreCase));
+        var job = Find();
         if (job is null) return Fail(L.I["未找到该下载任务"], 404);
         action(job);
-        return Results.Ok(ToDto(job));
+        // Retry removes the job and queues a new one for the model: answer with that one.
+        return Results.Ok(ToDto(requeued ? Find() ?? job : job));
     }
 
     private static ModelSource? FindSource(SettingsService settings, string? id)

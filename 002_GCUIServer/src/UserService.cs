@@ -98,7 +98,7 @@ public sealed class UserService
                 case "theme_color": theme = value; break;
                 case "theme_paid": int.TryParse(value, out var tp); paid = tp; break;
                 case "theme_paid_at":
-                    if (DateTime.TryParse(value, out var tpa)) paidAt = tpa;
+                    if (DateTime.TryParse(value, null, System.Globalization.DateTimeStyles.RoundtripKind, out var tpa)) paidAt = tpa;
                     break;
             }
         }

@@ -135,8 +135,11 @@ public sealed class BackendTests : IAsyncLifetime
         Assert.False(string.IsNullOrEmpty(job.GetProperty("error").GetString()));
 
         await Call("POST", "/api/downloads/clear");
-        Assert.Equal(HttpStatusCode.OK, (await Call("POST", "/api/downloads/gamma/retry")).Status);
-        Assert.Equal("Failed", (await WaitForJobs(1))[0].GetProperty("state").GetString());
+        // Once the source is mended, the retry answers with the new run, not the failed one.
+        Directory.Delete(Path.Combine(_source, "model", "gamma"));
+        Directory.Move(real, Path.Combine(_source, "model", "gamma"));
+        Assert.NotEqual("Failed", (await Call("POST", "/api/downloads/gamma/retry")).Body.GetProperty("state").GetString());
+        Assert.Equal("Completed", (await WaitForJobs(1))[0].GetProperty("state").GetString());
         Assert.Equal(HttpStatusCode.OK, (await Call("DELETE", "/api/downloads/gamma")).Status);
         Assert.Equal(HttpStatusCode.NotFound, (await Call("POST", "/api/downloads/gamma/cancel")).Status);
     }
@@ -201,6 +204,14 @@ public sealed class BackendTests : IAsyncLifetime
         Assert.Equal(100, (await Call("GET", "/api/auth/me")).Body.GetProperty("points").GetInt32());
         // A preset colour costs 50; changing again within the hour refunds 80% of it.
         Assert.Equal(50, (await Call("POST", "/api/auth/theme", new { color = "#E74C3C" })).Body.GetProperty("account").GetProperty("points").GetInt32());
+        // The payment time is kept in UTC: a restart in another time zone leaves the hour as it was.
+        Environment.SetEnvironmentVariable("TZ", "Asia/Shanghai");
+        TimeZoneInfo.ClearCachedData();
+        await Restart();
+        var left = (await Call("GET", "/api/auth/me")).Body.GetProperty("refundSecondsLeft").GetInt32();
+        Environment.SetEnvironmentVariable("TZ", null);
+        TimeZoneInfo.ClearCachedData();
+        Assert.InRange(left, 3500, 3600);
         Assert.Equal(40, (await Call("POST", "/api/auth/theme", new { color = "#27AE60" })).Body.GetProperty("refunded").GetInt32());
         await Call("POST", "/api/auth/logout");
         Assert.Equal(HttpStatusCode.Unauthorized, (await Call("GET", "/api/auth/me")).Status);
