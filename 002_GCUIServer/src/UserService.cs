@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 
 namespace GC.UI.Server;
 
@@ -63,8 +64,8 @@ public sealed class UserService
                 var rec = DeserializeUser(Path.GetFileNameWithoutExtension(file), File.ReadAllText(file));
                 if (rec == null) continue;
                 _users[rec.Username.ToLowerInvariant()] = rec;
-                SaveUser(rec);
-                File.Delete(file);
+                if (SaveUser(rec))
+                    File.Delete(file);
             }
             catch
             {
@@ -120,7 +121,8 @@ public sealed class UserService
                 paidAt);
     }
 
-    private void SaveUser(UserRecord rec)
+    /// <summary>写入 pw.yaml；失败时返回 false。</summary>
+    private bool SaveUser(UserRecord rec)
     {
         try
         {
@@ -138,10 +140,12 @@ public sealed class UserService
                 .AppendLine($"theme_paid_at: {rec.ThemePaidAt?.ToString("o")}")
                 .ToString();
             File.WriteAllText(Path.Combine(dir, "pw.yaml"), text);
+            return true;
         }
         catch
         {
             // ignore — login data will still be in memory until the next successful save
+            return false;
         }
     }
 
@@ -267,7 +271,9 @@ public sealed class UserService
             error = "用户名不能包含空格";
             return false;
         }
-        if (_users.ContainsKey(username.Trim().ToLowerInvariant()))
+        // 不同的名字也可能落到同一个目录（如 a.b 与 a_b），那会覆盖对方的 pw.yaml。
+        if (_users.ContainsKey(username.Trim().ToLowerInvariant())
+            || _users.Values.Any(u => string.Equals(SafeDirName(u.Username), SafeDirName(username.Trim()), StringComparison.OrdinalIgnoreCase)))
         {
             error = "用户名已存在，请换一个";
             return false;
@@ -303,10 +309,16 @@ public sealed class UserService
             return false;
         }
         var hash = HashPassword(password, rec.PwSalt);
-        if (hash != rec.PwHash)
+        if (hash != rec.PwHash && LegacyHashPassword(password, rec.PwSalt) != rec.PwHash)
         {
             error = "用户名或密码错误";
             return false;
+        }
+        if (hash != rec.PwHash)
+        {
+            // 旧记录（单次 SHA-512）登录成功后换成慢哈希存回。
+            rec.PwHash = hash;
+            SaveUser(rec);
         }
         record = rec;
         return true;
@@ -322,6 +334,7 @@ public sealed class UserService
         return _users.Values.FirstOrDefault();
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public bool UpdatePoints(string username, int deltaPoints, out string error)
     {
         error = "";
@@ -367,6 +380,8 @@ public sealed class UserService
         return ((consecutiveDays - 1) % SignInCycleDays) + 1;
     }
 
+    // 同一时刻只处理一个积分改动：并发的签到不会重复发奖，积分改动也不会互相覆盖。
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public bool UpdateSignIn(string username, out string error, out int reward)
     {
         error = "";
@@ -427,6 +442,7 @@ public sealed class UserService
     /// 改色：先从历史付费金额退 80%（仅改为其他颜色时），再按目标色扣费。
     /// 同色保存不产生新费用。
     /// </summary>
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public bool ChangeThemeColor(string username, string? colorHex, out string error, out int refunded)
     {
         error = "";
@@ -499,7 +515,13 @@ public sealed class UserService
         return Convert.ToBase64String(bytes);
     }
 
+    /// <summary>PBKDF2-SHA512，迭代足够多，拿到 pw.yaml 也难以离线暴力破解。</summary>
     private static string HashPassword(string password, string salt)
+        => Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2(
+            password, System.Text.Encoding.UTF8.GetBytes(salt), 210_000, HashAlgorithmName.SHA512, 64));
+
+    /// <summary>旧版 pw.yaml 的单次加盐 SHA-512，只用来认出旧记录。</summary>
+    private static string LegacyHashPassword(string password, string salt)
     {
         using var sha = SHA512.Create();
         var bytes = System.Text.Encoding.UTF8.GetBytes(password + ":" + salt);
@@ -510,7 +532,7 @@ public sealed class UserService
 public class UserRecord
 {
     public string Username { get; init; } = "";
-    public string PwHash { get; init; } = "";
+    public string PwHash { get; set; } = "";
     public string PwSalt { get; init; } = "";
     public int Points { get; set; }
     public DateTime? LastSignIn { get; set; }

@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using GC.Services;
 using GC.UI.Server;
@@ -184,13 +186,22 @@ public sealed class BackendTests : IAsyncLifetime
     [Fact]
     public async Task Accounts_register_with_captcha_sign_in_once_a_day_and_stay_logged_in()
     {
-        var captcha = (await Call("GET", "/api/auth/captcha")).Body;
-        var wrong = await Call("POST", "/api/auth/register", new { username = "ann", password = "secret1", captchaId = captcha.GetProperty("id").GetString(), captcha = "-1" });
-        Assert.Equal(HttpStatusCode.BadRequest, wrong.Status);
-        captcha = (await Call("GET", "/api/auth/captcha")).Body;
-        var q = captcha.GetProperty("question").GetString()!.Split(' ');
-        var answer = q[1] == "+" ? int.Parse(q[0]) + int.Parse(q[2]) : int.Parse(q[0]) - int.Parse(q[2]);
-        Assert.Equal(HttpStatusCode.OK, (await Call("POST", "/api/auth/register", new { username = "ann", password = "secret1", captchaId = captcha.GetProperty("id").GetString(), captcha = answer.ToString() })).Status);
+        async Task<HttpStatusCode> Register(string username, bool solved = true)
+        {
+            var captcha = (await Call("GET", "/api/auth/captcha")).Body;
+            var q = captcha.GetProperty("question").GetString()!.Split(' ');
+            var answer = q[1] == "+" ? int.Parse(q[0]) + int.Parse(q[2]) : int.Parse(q[0]) - int.Parse(q[2]);
+            return (await Call("POST", "/api/auth/register", new { username, password = "secret1", captchaId = captcha.GetProperty("id").GetString(), captcha = solved ? answer.ToString() : "-1" })).Status;
+        }
+        static string FastHash(string salt) => Convert.ToBase64String(SHA512.HashData(Encoding.UTF8.GetBytes("secret1:" + salt)));
+        Assert.Equal(HttpStatusCode.BadRequest, await Register("ann", solved: false));
+        Assert.Equal(HttpStatusCode.OK, await Register("ann"));
+        var users = Path.Combine(_inst, ".GC", "user");
+        var stored = File.ReadAllLines(Path.Combine(users, "ann", "pw.yaml")).Select(l => l.Split(": ", 2)).ToDictionary(kv => kv[0], kv => kv[1]);
+        Assert.NotEqual(FastHash(stored["pw_salt"]), stored["pw_hash"]);
+        // "ann.b" and "ann_b" would share one folder: the second is refused.
+        Assert.Equal(HttpStatusCode.OK, await Register("ann.b"));
+        Assert.Equal(HttpStatusCode.BadRequest, await Register("ann_b"));
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await Call("POST", "/api/auth/login", new { username = "ann", password = "nope" })).Status);
         Assert.Equal(HttpStatusCode.OK, (await Call("POST", "/api/auth/login", new { username = "ann", password = "secret1" })).Status);
@@ -198,7 +209,7 @@ public sealed class BackendTests : IAsyncLifetime
         Assert.Equal(HttpStatusCode.BadRequest, (await Call("POST", "/api/auth/sign-in")).Status);
         Assert.Equal(HttpStatusCode.BadRequest, (await Call("POST", "/api/auth/theme", new { color = "#E74C3C" })).Status);
 
-        var record = Path.Combine(_inst, ".GC", "user", "ann", "pw.yaml");
+        var record = Path.Combine(users, "ann", "pw.yaml");
         File.WriteAllText(record, File.ReadAllText(record).Replace("points: 10", "points: 100"));
         await Restart();
         Assert.Equal(100, (await Call("GET", "/api/auth/me")).Body.GetProperty("points").GetInt32());
@@ -215,6 +226,16 @@ public sealed class BackendTests : IAsyncLifetime
         Assert.Equal(40, (await Call("POST", "/api/auth/theme", new { color = "#27AE60" })).Body.GetProperty("refunded").GetInt32());
         await Call("POST", "/api/auth/logout");
         Assert.Equal(HttpStatusCode.Unauthorized, (await Call("GET", "/api/auth/me")).Status);
+
+        // Older records (user/NAME.yaml, fast hash) move into their folder and still log in; one whose
+        // folder cannot be written keeps its file.
+        foreach (var name in new[] { "bob", "cy" })
+            File.WriteAllText(Path.Combine(users, name + ".yaml"), $"username: {name}\npw_hash: {FastHash("s")}\npw_salt: s\n");
+        File.WriteAllText(Path.Combine(users, "cy"), "");
+        await Restart();
+        Assert.True(File.Exists(Path.Combine(users, "cy.yaml")));
+        Assert.Equal(HttpStatusCode.OK, (await Call("POST", "/api/auth/login", new { username = "bob", password = "secret1" })).Status);
+        Assert.DoesNotContain(FastHash("s"), File.ReadAllText(Path.Combine(users, "bob", "pw.yaml")));
     }
 
     [Fact]
