@@ -122,10 +122,11 @@ public sealed class SavedogTests : IDisposable
     [InlineData("size")]
     [InlineData("sha256")]
     [InlineData("unsafe")]
+    [InlineData("signed sha256")]
     public void Apply_refuses_a_package_that_does_not_match_or_is_unsafe(string fault)
     {
         Package("1.4.0", healthy: true, unsafeEntry: fault == "unsafe", size: fault == "size" ? 1 : null,
-            sha: fault == "sha256" ? new string('0', 64) : null);
+            sha: fault == "sha256" ? new string('0', 64) : null, signedSha: fault == "signed sha256" ? new string('0', 64) : null);
         Assert.Equal(5, Run(Trusted, "apply", "--update", Upd).Code);
         Assert.Contains("\"failed\"", File.ReadAllText(Path.Combine(Upd, "state.json")));
         Assert.Equal("old", File.ReadAllText(Path.Combine(Inst, "VERSION.txt")));
@@ -183,17 +184,18 @@ public sealed class SavedogTests : IDisposable
 
     private string Log() => File.Exists(Path.Combine(Upd, "started.log")) ? File.ReadAllText(Path.Combine(Upd, "started.log")) : "";
 
-    private string Manifest(string version, bool sign = true, string path = "")
+    private string Manifest(string version, bool sign = true, string path = "", string sha = "")
     {
         path = path.Length > 0 ? path : Path.Combine(_root, "version.json");
-        string text = $"{{\"version\":\"{version}\"}}";
+        string text = $"{{\"version\":\"{version}\",\"launcher\":{{\"packages\":{{\"linux-x64\":{{\"sha256\":\"{sha}\"}}}}}}}}";
         File.WriteAllText(path, sign ? ManifestSignature.SignDocument(text, Key, "t1") : text);
         return path;
     }
 
-    /// <summary>package.zip holding a launcher "GC" (a shell script) and VERSION.txt, its manifest and request.</summary>
+    /// <summary>package.zip holding a launcher "GC" (a shell script) and VERSION.txt, its manifest and request
+    /// (both name sha, else the package's own; signedSha replaces it in the manifest alone).</summary>
     private void Package(string version, bool healthy, bool sign = true, bool require = true,
-        bool unsafeEntry = false, long? size = null, string? sha = null)
+        bool unsafeEntry = false, long? size = null, string? sha = null, string? signedSha = null)
     {
         string zip = Path.Combine(Upd, "package.zip");
         File.Delete(zip);
@@ -210,10 +212,11 @@ public sealed class SavedogTests : IDisposable
                 using (var w = new StreamWriter(archive.CreateEntry("../../../evil.txt").Open())) w.Write("x");
         }
 
-        Manifest(version, sign, Path.Combine(Upd, "version.json"));
+        sha ??= ContentHash.Sha256File(zip);
+        Manifest(version, sign, Path.Combine(Upd, "version.json"), signedSha ?? sha);
         File.WriteAllText(Path.Combine(Upd, "apply-request.json"),
             $"{{\"version\":\"{version}\",\"rid\":\"linux-x64\",\"packageName\":\"GC\"," +
-            $"\"packageSize\":{size ?? new FileInfo(zip).Length},\"packageSha256\":\"{sha ?? ContentHash.Sha256File(zip)}\"," +
+            $"\"packageSize\":{size ?? new FileInfo(zip).Length},\"packageSha256\":\"{sha}\"," +
             $"\"requireSignature\":{(require ? "true" : "false")}}}");
     }
 

@@ -118,16 +118,28 @@ internal sealed class Applier
                 $"Package size mismatch (expected {request.PackageSize}, got {info.Length})");
         }
 
+        // 清单验签通过时，sha256 以已签名清单里本平台的发布包为准：申请文件本身没有签名。
+        var expectedHash = request.PackageSha256;
+        if (verification.Trust == ManifestTrust.Verified)
+        {
+            var packages = ManifestLoader.Parse(manifestJson, out _)?.Launcher.Packages;
+            expectedHash = packages != null && (packages.TryGetValue(request.Rid, out var signed) ||
+                packages.TryGetValue("default", out signed)) ? signed.Sha256.Trim() : "";
+            if (string.IsNullOrWhiteSpace(expectedHash))
+                return Fail(updateDir, "已签名清单缺少该平台的 sha256，拒绝应用",
+                    5, "The signed manifest has no sha256 for this platform; refusing to apply");
+        }
+
         var actualHash = ContentHash.Sha256File(packagePath);
-        if (!string.IsNullOrWhiteSpace(request.PackageSha256) &&
-            !string.Equals(actualHash, request.PackageSha256, StringComparison.OrdinalIgnoreCase))
+        if (!string.IsNullOrWhiteSpace(expectedHash) &&
+            !string.Equals(actualHash, expectedHash, StringComparison.OrdinalIgnoreCase))
         {
             return Fail(updateDir, "更新包 sha256 与清单不符，已丢弃",
                 5,
                 "Package sha256 does not match the manifest; discarded");
         }
 
-        if (string.IsNullOrWhiteSpace(request.PackageSha256))
+        if (string.IsNullOrWhiteSpace(expectedHash))
         {
             _log.Warn("清单没有提供 sha256，仅依赖签名与解压校验",
                 "Manifest has no sha256; relying on the signature and extraction checks only");
@@ -631,7 +643,10 @@ internal sealed class Applier
         }
         catch (Exception ex)
         {
-            // 合并失败不整体回滚主程序。
+            // 合并失败不整体回滚主程序，但已挪进备份的 .GC/bin 文件要搬回来：成功后备份会被删掉。
+            var merged = backupRecord.Where(r => r.Name.StartsWith(Path.Combine(".GC", "bin"), StringComparison.Ordinal)).ToList();
+            RestoreFromBackup(installRoot, merged);
+            backupRecord.RemoveAll(merged.Contains);
             _log.Warn("合并 .GC/bin 失败（继续使用已有版本）：" + ex.Message,
                 "Failed to merge .GC/bin (keeping the existing one): " + ex.Message);
         }
