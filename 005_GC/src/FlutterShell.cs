@@ -201,7 +201,16 @@ internal static class FlutterShell
             }
         }
 
-        return Process.Start(psi);
+        try
+        {
+            return Process.Start(psi);
+        }
+        catch (Exception ex)
+        {
+            // 前端存在却起不来（如不是可执行文件）：按没有前端处理，调用方会停掉后端。
+            Console.Error.WriteLine("[shell] 前端启动失败: " + ex.Message);
+            return null;
+        }
     }
 
     private static bool IsHealthy(int port, string token)
