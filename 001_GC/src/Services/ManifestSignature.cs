@@ -46,11 +46,19 @@ public static class ManifestSignature
                 : new ManifestVerification(ManifestTrust.Unsigned, null, "清单未签名");
         }
 
-        string keyId = sigNode["keyId"]?.GetValue<string>() ?? "";
-        string value = sigNode["value"]?.GetValue<string>() ?? "";
-        // A missing alg falls back to the only supported algorithm, but any other stated value is
-        // rejected rather than ignored.
-        string alg = sigNode["alg"]?.GetValue<string>() ?? Algorithm;
+        string keyId, value, alg;
+        try
+        {
+            keyId = sigNode["keyId"]?.GetValue<string>() ?? "";
+            value = sigNode["value"]?.GetValue<string>() ?? "";
+            // A missing alg falls back to the only supported algorithm, but any other stated value is
+            // rejected rather than ignored.
+            alg = sigNode["alg"]?.GetValue<string>() ?? Algorithm;
+        }
+        catch (Exception ex)
+        {
+            return ManifestVerification.Bad("签名字段不是字符串: " + ex.Message);
+        }
 
         if (!string.Equals(alg, Algorithm, StringComparison.OrdinalIgnoreCase))
             return new ManifestVerification(ManifestTrust.Invalid, keyId, "不支持的签名算法: " + alg);
