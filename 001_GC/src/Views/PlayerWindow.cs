@@ -183,7 +183,7 @@ public sealed class PlayerWindow : Window
         titleBar.PointerPressed += OnTitleBarPointerPressed;
         titleBar.DoubleTapped += (_, e) =>
         {
-            if (e.Source is Button)
+            if ((e.Source as Visual)?.FindAncestorOfType<Button>(includeSelf: true) is not null)
             {
                 return;
             }
