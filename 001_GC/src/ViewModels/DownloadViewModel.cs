@@ -116,7 +116,7 @@ public partial class DownloadViewModel : ObservableObject
         var fastest = await _services.Selector.PickFastestAsync(measure: true);
         // Sources are matched by the preset detected from their URL, not by source Id. Without a
         // match the user sees a status message and no load starts.
-        var target = Sources.FirstOrDefault(x => SourcePreset.Find(fastest.Id) is not null && SourcePreset.Detect(x.Model.Url).Id == fastest.Id);
+        var target = Sources.FirstOrDefault(x => SourcePreset.Find(fastest.Id) is not null && SourcePreset.Detect(x.Model.Url).Id == fastest.Id && x.Model.Enabled);
         if (target is null) { StatusMessage = "没有可用的下载源"; return; }
         SelectedSource = target;
         var latency = _services.Selector.LastLatency;
