@@ -88,7 +88,7 @@ public partial class DownloadViewModel : ObservableObject
     {
         // Disabling the selected source clears its models right away. LoadAsync also refuses
         // disabled sources.
-        if (!source.Model.Enabled && SelectedSource == source) Models.Clear();
+        if (!source.Model.Enabled && SelectedSource == source) { Models.Clear(); HasModels = false; IsSourceEmpty = true; }
     }
 
     internal void RemoveSource(SourceItemViewModel source)
