@@ -35,19 +35,19 @@ public static class LauncherUpdateFlow
 
         try
         {
-            // 必须真正关掉主窗口，而不是只把它藏起来；先把主窗口从生命周期上摘掉，
-            // 这样关窗时不会顺带把程序关了。失败时再把主窗口还原回来。
+            // 先把主窗口从生命周期上摘掉再藏起来（不关：关掉的窗口不能再 Show），
+            // 这样这一段里不会顺带把程序关了。失败时再把主窗口还原回来。
             if (desktop is not null)
             {
                 // Detaching MainWindow first matters: if the main window is closed while it is
                 // still the lifetime's MainWindow, the app may exit before the update runs.
                 desktop.MainWindow = null;   // 摘掉钩子，这样这一段里没有任何东西能把程序关了
             }
-            try { mainWindow?.Close(); } catch { }
+            try { mainWindow?.Hide(); } catch { }
             // ToList snapshots the window collection, because closing a window changes it while it
-            // is being enumerated. OpenWindows skips the progress window, so it survives this
-            // sweep.
-            foreach (var w in OpenWindows().ToList())
+            // is being enumerated. OpenWindows skips the progress window and the hidden main window
+            // is left out, so both survive this sweep.
+            foreach (var w in OpenWindows().Where(x => x != mainWindow).ToList())
             {
                 try { w.Close(); } catch { }
             }
