@@ -54,6 +54,11 @@ public static class ResumableDownloader
             {
                 resumed = false;
                 resumeFrom = 0;
+                // This body does not continue the file on disk: the partial file is dropped and the
+                // download starts again without Range.
+                response.Dispose();
+                File.Delete(partPath);
+                return await DownloadAsync(http, url, partPath, progress, ct).ConfigureAwait(false);
             }
         }
 
@@ -67,7 +72,7 @@ public static class ResumableDownloader
         await using var input = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
         await using var output = new FileStream(partPath, mode, FileAccess.Write, FileShare.Read, 81920, useAsync: true);
         var buffer = new byte[81920];
-        var done = resumeFrom;
+        var done = resumed ? resumeFrom : 0;
         int read;
         while ((read = await input.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
         {

@@ -147,6 +147,44 @@ public sealed class UpdateTests : IDisposable
         Assert.False(File.Exists(request));
     }
 
+    [Fact]
+    public async Task A_resume_answered_from_another_offset_downloads_the_file_anew()
+    {
+        var body = Encoding.ASCII.GetBytes("0123456789");
+        using var server = Serve(out var url, async c =>
+        {
+            // Asked for bytes 4-, the server sends them from 2 on: not what the file on disk continues with.
+            var from = c.Request.Headers["Range"] is null ? 0 : 2;
+            c.Response.StatusCode = from == 0 ? 200 : 206;
+            if (from > 0) c.Response.AddHeader("Content-Range", $"bytes {from}-9/10");
+            await c.Response.OutputStream.WriteAsync(body.AsMemory(from));
+            c.Response.Close();
+        });
+        var part = Path.Combine(_root, "file.part");
+        File.WriteAllText(part, "0123");
+
+        using var http = new HttpClient();
+        await ResumableDownloader.DownloadAsync(http, url + "file.zip", part, null, default);
+
+        Assert.Equal("0123456789", File.ReadAllText(part));
+    }
+
+    /// <summary>An HttpListener on 127.0.0.1 that hands each request to <paramref name="handle"/>.</summary>
+    private static HttpListener Serve(out string url, Func<HttpListenerContext, Task> handle)
+    {
+        url = $"http://127.0.0.1:{LauncherTests.FreePort()}/";
+        var listener = new HttpListener();
+        listener.Prefixes.Add(url);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+                try { var context = await listener.GetContextAsync(); _ = Task.Run(() => handle(context)); }
+                catch { }
+        });
+        return listener;
+    }
+
     private UpdateService Updates() => new(_paths, _settings, new DirectoryRemote(Repo));
 
     private static string ZipName => LauncherArtifacts.PackageFileName("9.9.0", LauncherUpdater.CurrentRid);
