@@ -353,6 +353,10 @@ public sealed class ModelSourceClient : IModelSourceClient
             Directory.Move(modelDir, Path.Combine(cacheDir, "model"));
             return true;
         }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
         catch (Exception exception)
         {
             Console.Error.WriteLine($"git 拉取异常: {exception.Message}");
@@ -395,6 +399,8 @@ public sealed class ModelSourceClient : IModelSourceClient
             {
                 return false;
             }
+            // A canceled fetch ends git as well.
+            using var registration = ct.Register(() => { try { process.Kill(true); } catch { } });
             // Reading stderr starts before waiting so its output is captured while the process
             // runs.
             var errTask = process.StandardError.ReadToEndAsync(ct);
@@ -405,6 +411,10 @@ public sealed class ModelSourceClient : IModelSourceClient
                 Console.Error.WriteLine($"git {string.Join(' ', args)} 失败: {err.Trim()}");
             }
             return process.ExitCode == 0;
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
         }
         catch (Exception exception)
         {

@@ -169,6 +169,25 @@ public sealed class UpdateTests : IDisposable
         Assert.Equal("0123456789", File.ReadAllText(part));
     }
 
+    [Fact]
+    public async Task Canceling_a_source_fetch_in_its_git_fallback_reports_canceled()
+    {
+        var gitAsked = new TaskCompletionSource();
+        using var server = Serve(out var url, c =>
+        {
+            // No archive zip: the fetch falls back to git, whose request is left unanswered.
+            if (c.Request.Url!.AbsolutePath.Contains("/archive/")) { c.Response.StatusCode = 404; c.Response.Close(); }
+            else gitAsked.TrySetResult();
+            return Task.CompletedTask;
+        });
+        using var cts = new CancellationTokenSource();
+        var fetch = new ModelSourceClient(_paths).FetchAsync(new GC.Models.ModelSource { Id = "loop", Url = url + "owner/repo" }, true, null, cts.Token);
+        await gitAsked.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        cts.Cancel();
+
+        Assert.Equal("dl.error.canceled", (await fetch).Error);
+    }
+
     /// <summary>An HttpListener on 127.0.0.1 that hands each request to <paramref name="handle"/>.</summary>
     private static HttpListener Serve(out string url, Func<HttpListenerContext, Task> handle)
     {
