@@ -175,7 +175,7 @@ public sealed class GiteaRemote : IModelRemote
 
     private static string? PlatformFromAssetName(string name)
     {
-        string lower = name.ToLowerInvariant();
+        string lower = name.ToLowerInvariant().Replace("darwin", "mac");
         if (!lower.EndsWith(".zip", StringComparison.Ordinal))
         {
             return null;

@@ -188,6 +188,26 @@ public sealed class UpdateTests : IDisposable
         Assert.Equal("dl.error.canceled", (await fetch).Error);
     }
 
+    [Fact]
+    public async Task Gitea_remote_tells_a_darwin_package_from_windows()
+    {
+        using var server = Serve(out var url, async c =>
+        {
+            var path = c.Request.Url!.AbsolutePath;
+            var json = path.EndsWith("/releases")
+                ? """[{"tag_name":"v1.0.0","assets":[{"name":"GC-1.0.0-win-x64.zip","browser_download_url":"http://127.0.0.1/w"},{"name":"GC-1.0.0-darwin-x64.zip","browser_download_url":"http://127.0.0.1/d"}]}]"""
+                : null;
+            c.Response.StatusCode = json is null ? 500 : 200;
+            await c.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(json ?? ""));
+            c.Response.Close();
+        });
+        var remote = new GiteaRemote(new SourcePreset { Id = "loop", Name = "Loop", Kind = "gitea", ApiBase = url + "api/v1" });
+
+        var packages = (await remote.GetVersionAsync(default))!.Launcher.Packages;
+        Assert.Equal("GC-1.0.0-win-x64.zip", packages["win-x64"].AssetName);
+        Assert.Equal("GC-1.0.0-darwin-x64.zip", packages["osx-x64"].AssetName);
+    }
+
     /// <summary>An HttpListener on 127.0.0.1 that hands each request to <paramref name="handle"/>.</summary>
     private static HttpListener Serve(out string url, Func<HttpListenerContext, Task> handle)
     {
