@@ -161,7 +161,7 @@ public sealed partial class GitCodeRemote : IModelRemote
         catch (Exception ex)
         {
             Console.Error.WriteLine("列目录失败 " + repoPath + ": " + ex.Message);
-            return;
+            throw;
         }
         if (!json.TrimStart().StartsWith("[", StringComparison.Ordinal)) return;
 

@@ -227,7 +227,7 @@ public sealed class GiteaRemote : IModelRemote
         catch (Exception ex)
         {
             await Console.Error.WriteLineAsync($"[gitea] 列目录失败 {apiPath}: {ex.Message}");
-            return;
+            throw;
         }
 
         using JsonDocument doc = JsonDocument.Parse(body);

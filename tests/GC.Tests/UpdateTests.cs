@@ -189,14 +189,16 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task Gitea_remote_tells_a_darwin_package_from_windows()
+    public async Task Gitea_remote_tells_a_darwin_package_from_windows_and_fails_a_tree_with_a_failed_listing()
     {
         using var server = Serve(out var url, async c =>
         {
             var path = c.Request.Url!.AbsolutePath;
             var json = path.EndsWith("/releases")
                 ? """[{"tag_name":"v1.0.0","assets":[{"name":"GC-1.0.0-win-x64.zip","browser_download_url":"http://127.0.0.1/w"},{"name":"GC-1.0.0-darwin-x64.zip","browser_download_url":"http://127.0.0.1/d"}]}]"""
-                : null;
+                : path.EndsWith("/contents/model/alpha")
+                    ? """[{"type":"file","name":"alpha.json","path":"model/alpha/alpha.json"},{"type":"dir","name":"alpha.model"}]"""
+                    : null;
             c.Response.StatusCode = json is null ? 500 : 200;
             await c.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(json ?? ""));
             c.Response.Close();
@@ -206,6 +208,8 @@ public sealed class UpdateTests : IDisposable
         var packages = (await remote.GetVersionAsync(default))!.Launcher.Packages;
         Assert.Equal("GC-1.0.0-win-x64.zip", packages["win-x64"].AssetName);
         Assert.Equal("GC-1.0.0-darwin-x64.zip", packages["osx-x64"].AssetName);
+        // alpha.model cannot be listed: the tree is not returned as if it held alpha.json alone.
+        await Assert.ThrowsAsync<HttpRequestException>(() => remote.ListTreeAsync("model/alpha", default));
     }
 
     /// <summary>An HttpListener on 127.0.0.1 that hands each request to <paramref name="handle"/>.</summary>
