@@ -10,6 +10,8 @@ namespace GC.Services;
 public sealed class GiteaRemote : IModelRemote
 {
     private static readonly HttpClient Http = CreateHttp();
+    /// <summary>整个文件或启动器包的下载用长超时的客户端：20 秒只够 API 调用。</summary>
+    private static readonly HttpClient DownloadHttp = SharedHttpClientFactory.GetLongTimeout();
     private readonly SourcePreset _preset;
     private string? _rawManifest;
 
@@ -303,7 +305,7 @@ public sealed class GiteaRemote : IModelRemote
         {
             url = _preset.RawUrl(entry.Path);
         }
-        return await Http.GetByteArrayAsync(url, ct);
+        return await DownloadHttp.GetByteArrayAsync(url, ct);
     }
 
     public async Task<byte[]?> DownloadPackageAsync(RepoPackage package, CancellationToken ct)
@@ -323,7 +325,7 @@ public sealed class GiteaRemote : IModelRemote
             byte[] data;
             try
             {
-                data = await Http.GetByteArrayAsync(candidate, ct);
+                data = await DownloadHttp.GetByteArrayAsync(candidate, ct);
             }
             catch (Exception)
             {
