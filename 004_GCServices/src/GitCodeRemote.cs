@@ -312,7 +312,7 @@ public sealed partial class GitCodeRemote : IModelRemote
         if (string.IsNullOrWhiteSpace(url)) return null;
         byte[] bytes;
         try { bytes = await _http.GetByteArrayAsync(url, ct).ConfigureAwait(false); }
-        catch (Exception ex)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             Console.Error.WriteLine($"[gitcode] 下载失败 {Short(url)}: {ex.Message}");
             return null;
@@ -344,7 +344,7 @@ public sealed partial class GitCodeRemote : IModelRemote
                 return null;
             return doc.RootElement.TryGetProperty("download_url", out var dl) ? dl.GetString() : null;
         }
-        catch (Exception) { return null; }
+        catch (Exception) when (!ct.IsCancellationRequested) { return null; }
     }
 
     /// <summary>目录里挑一个启动器包 .zip（版本匹配的编译产物 > 唯一一个）</summary>
@@ -377,7 +377,7 @@ public sealed partial class GitCodeRemote : IModelRemote
             Console.WriteLine($"[gitcode] 在 {dir} 找到编译产物: {zips[idx].name}");
             return await ResolveFileUrlAsync(zips[idx].path, ct).ConfigureAwait(false);
         }
-        catch (Exception) { return null; }
+        catch (Exception) when (!ct.IsCancellationRequested) { return null; }
     }
 
     // ---------- 小工具：从 JsonElement 安全取值 ----------

@@ -327,8 +327,9 @@ public sealed class GiteaRemote : IModelRemote
             {
                 data = await DownloadHttp.GetByteArrayAsync(candidate, ct);
             }
-            catch (Exception)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
+                await Console.Error.WriteLineAsync($"[gitea] 下载失败，换下一个来源: {candidate}: {ex.Message}");
                 continue;
             }
             if (data.Length == 0)
