@@ -138,7 +138,7 @@ public static class SavedogLauncher
                 }
             }
 
-            var proc = Process.Start(psi);
+            using var proc = Process.Start(psi);
             if (proc is null)
             {
                 error = "无法启动 GC-SAVEDOG：Process.Start 返回 null（参数或路径问题）";
