@@ -543,7 +543,7 @@ public static class LauncherUpdater
         sb.AppendLine("# move the staged package into the install directory");
         sb.AppendLine("NEW=\"$DST/$NEWNAME\"");
         sb.AppendLine("rm -rf \"$NEW\"");
-        sb.AppendLine("mv \"$PAYLOAD\" \"$NEW\"");
+        sb.AppendLine("mv \"$PAYLOAD\" \"$NEW\" || { echo \"failed to install update\"; exit 1; }");
         sb.AppendLine();
         sb.AppendLine("# launch new version");
         // A directory here is a macOS .app bundle, which must be launched through open. A plain
