@@ -633,19 +633,21 @@ public static class LauncherUpdater
         sb.AppendLine("start \"\" \"%DST%\\%NEWNAME%\"");
         sb.AppendLine();
         sb.AppendLine("rem delete old GC-* files: SAME platform only, version != latest");
-        sb.AppendLine("powershell -NoProfile -ExecutionPolicy Bypass -Command \"^");
-        sb.AppendLine("$dst='%DST%'; $new='%NEWNAME%'; $ver='%NEWVER%'; $plat='%NEWPLAT%';^");
-        sb.AppendLine("Get-ChildItem -LiteralPath $dst -Filter 'GC-*' | ForEach-Object {^");
-        sb.AppendLine("  $n=$_.Name; if($n -eq $new){return};^");
+        // One line in the batch file: cmd takes ^ inside quotes literally, so a quoted command
+        // cannot be continued onto the next line.
+        sb.Append("powershell -NoProfile -ExecutionPolicy Bypass -Command \"");
+        sb.Append("$dst='%DST%'; $new='%NEWNAME%'; $ver='%NEWVER%'; $plat='%NEWPLAT%';");
+        sb.Append("Get-ChildItem -LiteralPath $dst -Filter 'GC-*' | ForEach-Object {");
+        sb.Append("  $n=$_.Name; if($n -eq $new){return};");
         // Old builds are recognised only by names shaped like GC-<version>-<os>-<arch>.app or
         // .exe. The lazy version group means "GC-1.2.0-win-amd64.exe" yields version 1.2.0 and
         // platform win-amd64. Names that don't match, and the new package itself, are left alone.
-        sb.AppendLine("  $m=[regex]::Match($n,'^GC-(.+?)-([^-]+)-([^-]+)\\.(app|exe)$');^");
-        sb.AppendLine("  if(-not $m.Success){return};^");
-        sb.AppendLine("  $fver=$m.Groups[1].Value; $fplat=$m.Groups[2].Value+'-'+$m.Groups[3].Value;^");
-        sb.AppendLine("  if($fplat -ne $plat){return};^");
-        sb.AppendLine("  if($fver -eq $ver){ Write-Host \\\"keep: $n\\\" }^");
-        sb.AppendLine("  else { Write-Host \\\"remove: $n\\\"; Remove-Item -LiteralPath $_.FullName -Recurse -Force -ErrorAction SilentlyContinue }^");
+        sb.Append("  $m=[regex]::Match($n,'^GC-(.+?)-([^-]+)-([^-]+)\\.(app|exe)$');");
+        sb.Append("  if(-not $m.Success){return};");
+        sb.Append("  $fver=$m.Groups[1].Value; $fplat=$m.Groups[2].Value+'-'+$m.Groups[3].Value;");
+        sb.Append("  if($fplat -ne $plat){return};");
+        sb.Append("  if($fver -eq $ver){ Write-Host \\\"keep: $n\\\" }");
+        sb.Append("  else { Write-Host \\\"remove: $n\\\"; Remove-Item -LiteralPath $_.FullName -Recurse -Force -ErrorAction SilentlyContinue }");
         sb.AppendLine("}\"");
         sb.AppendLine();
         sb.AppendLine("del /Q \"%MARKER%\" >nul 2>&1");
