@@ -10,6 +10,8 @@ namespace GC.Services;
 public sealed class GiteaRemote : IModelRemote
 {
     private static readonly HttpClient Http = CreateHttp();
+    /// <summary>整个文件或启动器包的下载用长超时的客户端：20 秒只够 API 调用。</summary>
+    private static readonly HttpClient DownloadHttp = SharedHttpClientFactory.GetLongTimeout();
     private readonly SourcePreset _preset;
     private string? _rawManifest;
 
@@ -175,7 +177,7 @@ public sealed class GiteaRemote : IModelRemote
 
     private static string? PlatformFromAssetName(string name)
     {
-        string lower = name.ToLowerInvariant();
+        string lower = name.ToLowerInvariant().Replace("darwin", "mac");
         if (!lower.EndsWith(".zip", StringComparison.Ordinal))
         {
             return null;
@@ -227,7 +229,7 @@ public sealed class GiteaRemote : IModelRemote
         catch (Exception ex)
         {
             await Console.Error.WriteLineAsync($"[gitea] 列目录失败 {apiPath}: {ex.Message}");
-            return;
+            throw;
         }
 
         using JsonDocument doc = JsonDocument.Parse(body);
@@ -303,7 +305,7 @@ public sealed class GiteaRemote : IModelRemote
         {
             url = _preset.RawUrl(entry.Path);
         }
-        return await Http.GetByteArrayAsync(url, ct);
+        return await DownloadHttp.GetByteArrayAsync(url, ct);
     }
 
     public async Task<byte[]?> DownloadPackageAsync(RepoPackage package, CancellationToken ct)
@@ -323,10 +325,11 @@ public sealed class GiteaRemote : IModelRemote
             byte[] data;
             try
             {
-                data = await Http.GetByteArrayAsync(candidate, ct);
+                data = await DownloadHttp.GetByteArrayAsync(candidate, ct);
             }
-            catch (Exception)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
+                await Console.Error.WriteLineAsync($"[gitea] 下载失败，换下一个来源: {candidate}: {ex.Message}");
                 continue;
             }
             if (data.Length == 0)

@@ -147,6 +147,87 @@ public sealed class UpdateTests : IDisposable
         Assert.False(File.Exists(request));
     }
 
+    [Fact]
+    public async Task A_resume_answered_from_another_offset_downloads_the_file_anew()
+    {
+        var body = Encoding.ASCII.GetBytes("0123456789");
+        using var server = Serve(out var url, async c =>
+        {
+            // Asked for bytes 4-, the server sends them from 2 on: not what the file on disk continues with.
+            var from = c.Request.Headers["Range"] is null ? 0 : 2;
+            c.Response.StatusCode = from == 0 ? 200 : 206;
+            if (from > 0) c.Response.AddHeader("Content-Range", $"bytes {from}-9/10");
+            await c.Response.OutputStream.WriteAsync(body.AsMemory(from));
+            c.Response.Close();
+        });
+        var part = Path.Combine(_root, "file.part");
+        File.WriteAllText(part, "0123");
+
+        using var http = new HttpClient();
+        await ResumableDownloader.DownloadAsync(http, url + "file.zip", part, null, default);
+
+        Assert.Equal("0123456789", File.ReadAllText(part));
+    }
+
+    [Fact]
+    public async Task Canceling_a_source_fetch_in_its_git_fallback_reports_canceled()
+    {
+        var gitAsked = new TaskCompletionSource();
+        using var server = Serve(out var url, c =>
+        {
+            // No archive zip: the fetch falls back to git, whose request is left unanswered.
+            if (c.Request.Url!.AbsolutePath.Contains("/archive/")) { c.Response.StatusCode = 404; c.Response.Close(); }
+            else gitAsked.TrySetResult();
+            return Task.CompletedTask;
+        });
+        using var cts = new CancellationTokenSource();
+        var fetch = new ModelSourceClient(_paths).FetchAsync(new GC.Models.ModelSource { Id = "loop", Url = url + "owner/repo" }, true, null, cts.Token);
+        await gitAsked.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        cts.Cancel();
+
+        Assert.Equal("dl.error.canceled", (await fetch).Error);
+    }
+
+    [Fact]
+    public async Task Gitea_remote_tells_a_darwin_package_from_windows_and_fails_a_tree_with_a_failed_listing()
+    {
+        using var server = Serve(out var url, async c =>
+        {
+            var path = c.Request.Url!.AbsolutePath;
+            var json = path.EndsWith("/releases")
+                ? """[{"tag_name":"v1.0.0","assets":[{"name":"GC-1.0.0-win-x64.zip","browser_download_url":"http://127.0.0.1/w"},{"name":"GC-1.0.0-darwin-x64.zip","browser_download_url":"http://127.0.0.1/d"}]}]"""
+                : path.EndsWith("/contents/model/alpha")
+                    ? """[{"type":"file","name":"alpha.json","path":"model/alpha/alpha.json"},{"type":"dir","name":"alpha.model"}]"""
+                    : null;
+            c.Response.StatusCode = json is null ? 500 : 200;
+            await c.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(json ?? ""));
+            c.Response.Close();
+        });
+        var remote = new GiteaRemote(new SourcePreset { Id = "loop", Name = "Loop", Kind = "gitea", ApiBase = url + "api/v1" });
+
+        var packages = (await remote.GetVersionAsync(default))!.Launcher.Packages;
+        Assert.Equal("GC-1.0.0-win-x64.zip", packages["win-x64"].AssetName);
+        Assert.Equal("GC-1.0.0-darwin-x64.zip", packages["osx-x64"].AssetName);
+        // alpha.model cannot be listed: the tree is not returned as if it held alpha.json alone.
+        await Assert.ThrowsAsync<HttpRequestException>(() => remote.ListTreeAsync("model/alpha", default));
+    }
+
+    /// <summary>An HttpListener on 127.0.0.1 that hands each request to <paramref name="handle"/>.</summary>
+    private static HttpListener Serve(out string url, Func<HttpListenerContext, Task> handle)
+    {
+        url = $"http://127.0.0.1:{LauncherTests.FreePort()}/";
+        var listener = new HttpListener();
+        listener.Prefixes.Add(url);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+                try { var context = await listener.GetContextAsync(); _ = Task.Run(() => handle(context)); }
+                catch { }
+        });
+        return listener;
+    }
+
     private UpdateService Updates() => new(_paths, _settings, new DirectoryRemote(Repo));
 
     private static string ZipName => LauncherArtifacts.PackageFileName("9.9.0", LauncherUpdater.CurrentRid);
