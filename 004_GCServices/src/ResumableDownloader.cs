@@ -52,8 +52,6 @@ public static class ResumableDownloader
             }
             else
             {
-                resumed = false;
-                resumeFrom = 0;
                 // This body does not continue the file on disk: the partial file is dropped and the
                 // download starts again without Range.
                 response.Dispose();
