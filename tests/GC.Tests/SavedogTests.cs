@@ -249,7 +249,7 @@ public sealed class SavedogTests : IDisposable
         for (var d = new DirectoryInfo(AppContext.BaseDirectory); d is not null; d = d.Parent)
             foreach (string config in new[] { "Debug", "Release" })
             {
-                string p = Path.Combine(d.FullName, "003_GC", "bin", config, "net10.0", SavedogFiles.ExecutableName);
+                string p = Path.Combine(d.FullName, "GC-SAVEDOG", "bin", config, "net10.0", SavedogFiles.ExecutableName);
                 if (File.Exists(p)) return p;
             }
         throw new FileNotFoundException("GC-SAVEDOG not built");
