@@ -28,8 +28,7 @@ public static class LauncherUpdateFlow
         if (_running) return;
         _running = true;
 
-        var life = Application.Current?.ApplicationLifetime;
-        var desktop = life as IClassicDesktopStyleApplicationLifetime;
+        var desktop = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
         var mainWindow = desktop?.MainWindow;
         var progressWindow = new Views.UpdaterWindow(title);
 
@@ -91,7 +90,7 @@ public static class LauncherUpdateFlow
             // 更新已安排好，走正常退出流程。
             await Task.Delay(400);
             progressWindow.Close();
-            (desktop as IControlledApplicationLifetime)?.Shutdown(0);
+            desktop?.Shutdown(0);
         }
         catch (Exception ex)
         {
