@@ -60,7 +60,7 @@ public static partial class BackendServer
                 ? Results.File(p.PreviewPath, "image/png")
                 : Results.NotFound());
         app.MapDelete("/api/models/{id}", (string id) =>
-            services.Models.Delete(id) ? Results.Ok(new { ok = true }) : Fail(L.I["未找到该模型"], 404));
+            services.Models.Delete(id) ? Results.Ok(new { ok = true }) : Fail(L.I["未找到该模型"], StatusCodes.Status404NotFound));
 
         // ---- 模型源 ----
         var settings = services.Settings;
@@ -80,14 +80,14 @@ public static partial class BackendServer
         });
         app.MapPatch("/api/sources/{id}", (string id, bool enabled) =>
         {
-            if (FindSource(settings, id) is not { } source) return Fail(L.I["未找到该下载源"], 404);
+            if (FindSource(settings, id) is not { } source) return Fail(L.I["未找到该下载源"], StatusCodes.Status404NotFound);
             source.Enabled = enabled;
             settings.Save();
             return Results.Ok(ToDto(source));
         });
         app.MapDelete("/api/sources/{id}", (string id) =>
         {
-            if (FindSource(settings, id) is not { } source) return Fail(L.I["未找到该下载源"], 404);
+            if (FindSource(settings, id) is not { } source) return Fail(L.I["未找到该下载源"], StatusCodes.Status404NotFound);
             // 内置源只能停用，不能删除。
             if (source.BuiltIn) return Fail(L.I["内置下载源只能停用"]);
             settings.Current.Sources.Remove(source);
@@ -96,7 +96,7 @@ public static partial class BackendServer
         });
         app.MapPost("/api/sources/{id}/index", async (string id, ForceRequest? request, CancellationToken ct) =>
         {
-            if (FindSource(settings, id) is not { } source) return Fail(L.I["未找到该下载源"], 404);
+            if (FindSource(settings, id) is not { } source) return Fail(L.I["未找到该下载源"], StatusCodes.Status404NotFound);
             var index = await services.DownloadModule.Sources.FetchAsync(source, request?.Force ?? false, null, ct);
             var installed = services.Models.Scan().GroupBy(p => p.Id, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First().Manifest.Version, StringComparer.OrdinalIgnoreCase);
@@ -110,11 +110,11 @@ public static partial class BackendServer
         app.MapGet("/api/downloads", () => downloads.Jobs.ToArray().Select(ToDto));
         app.MapPost("/api/downloads", async (DownloadRequest request, CancellationToken ct) =>
         {
-            if (FindSource(settings, request.SourceId) is not { } source) return Fail(L.I["未找到该下载源"], 404);
+            if (FindSource(settings, request.SourceId) is not { } source) return Fail(L.I["未找到该下载源"], StatusCodes.Status404NotFound);
             var index = await services.DownloadModule.Sources.FetchAsync(source, false, null, ct);
             if (index.Error is not null) return Fail(Describe(index.Error)!);
             var model = index.Models.FirstOrDefault(m => m.Id.Equals(request.ModelId, StringComparison.OrdinalIgnoreCase));
-            return model is null ? Fail(L.I["未找到该模型"], 404) : Results.Ok(ToDto(downloads.Enqueue(model)));
+            return model is null ? Fail(L.I["未找到该模型"], StatusCodes.Status404NotFound) : Results.Ok(ToDto(downloads.Enqueue(model)));
         });
         app.MapPost("/api/downloads/{id}/cancel", (string id) => WithJob(downloads, id, downloads.Cancel));
         app.MapPost("/api/downloads/{id}/retry", (string id) => WithJob(downloads, id, downloads.Retry, requeued: true));
@@ -164,7 +164,7 @@ public static partial class BackendServer
         // ---- 在文件管理器里打开目录 ----
         app.MapPost("/api/open", (PathRequest request) =>
         {
-            if (!Directory.Exists(request.Path)) return Results.Json(new LaunchResultDto(false, L.I["目录不存在"]), statusCode: 404);
+            if (!Directory.Exists(request.Path)) return Results.Json(new LaunchResultDto(false, L.I["目录不存在"]), statusCode: StatusCodes.Status404NotFound);
             var opener = OperatingSystem.IsWindows() ? "explorer" : OperatingSystem.IsMacOS() ? "open" : "xdg-open";
             Process.Start(new ProcessStartInfo(opener) { ArgumentList = { request.Path }, UseShellExecute = false });
             return Results.Ok(new LaunchResultDto(true, request.Path));
@@ -193,7 +193,7 @@ public static partial class BackendServer
                 ? Results.Ok(new { ok = true }) : Fail(error));
         app.MapPost("/api/auth/login", (LoginRequest r) =>
         {
-            if (!users.Login(r.Username, r.Password, out var error, out var record)) return Fail(error, 401);
+            if (!users.Login(r.Username, r.Password, out var error, out var record)) return Fail(error, StatusCodes.Status401Unauthorized);
             // 登录即保存会话：重启后仍是登录状态。
             users.SaveSession(record!.Username, GcUiContract.NewSessionToken());
             return Results.Ok(ToDto(record));
@@ -204,16 +204,16 @@ public static partial class BackendServer
             return Results.Ok(new { ok = true });
         });
         app.MapGet("/api/auth/me", () =>
-            CurrentUser(users) is { } record ? Results.Ok(ToDto(record)) : Fail(L.I["未登录"], 401));
+            CurrentUser(users) is { } record ? Results.Ok(ToDto(record)) : Fail(L.I["未登录"], StatusCodes.Status401Unauthorized));
         app.MapPost("/api/auth/sign-in", () =>
         {
-            if (CurrentUser(users) is not { } record) return Fail(L.I["未登录"], 401);
+            if (CurrentUser(users) is not { } record) return Fail(L.I["未登录"], StatusCodes.Status401Unauthorized);
             return users.UpdateSignIn(record.Username, out var error, out var reward)
                 ? Results.Ok(new { reward, account = ToDto(record) }) : Fail(error);
         });
         app.MapPost("/api/auth/theme", (ThemeRequest r) =>
         {
-            if (CurrentUser(users) is not { } record) return Fail(L.I["未登录"], 401);
+            if (CurrentUser(users) is not { } record) return Fail(L.I["未登录"], StatusCodes.Status401Unauthorized);
             return users.ChangeThemeColor(record.Username, r.Color, out var error, out var refunded)
                 ? Results.Ok(new { refunded, account = ToDto(record) }) : Fail(error);
         });
@@ -238,7 +238,7 @@ public static partial class BackendServer
     {
         IDownloadJob? Find() => downloads.Jobs.ToArray().FirstOrDefault(j => j.Id.Equals(id, StringComparison.OrdinalIgnoreCase));
         var job = Find();
-        if (job is null) return Fail(L.I["未找到该下载任务"], 404);
+        if (job is null) return Fail(L.I["未找到该下载任务"], StatusCodes.Status404NotFound);
         action(job);
         // Retry removes the job and queues a new one for the model: answer with that one.
         return Results.Ok(ToDto(requeued ? Find() ?? job : job));
