@@ -15,7 +15,7 @@ using Xunit;
 namespace GC.Tests;
 
 /// <summary>
-/// Jobs 5 and 22: the example model (examples/HelloModel, built beside the tests as hello.dll) opened in its
+/// The example model (examples/HelloModel, built beside the tests as hello.dll) opened in its
 /// window, and the refusals. Needs a display (CI: xvfb-run) for the window test.
 /// </summary>
 public sealed class ModelWindowTests : IDisposable
