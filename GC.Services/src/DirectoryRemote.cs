@@ -29,10 +29,10 @@ public sealed class DirectoryRemote : IModelRemote
 
     public Task<RepoVersion?> GetVersionAsync(CancellationToken ct)
     {
-        var nested = SafePath("version.json");
+        var rootManifest = SafePath("version.json");
         var modelNested = SafePath(Path.Combine("model", "version.json"));
         // The root version.json wins over model/version.json.
-        var path = File.Exists(nested) ? nested : modelNested;
+        var path = File.Exists(rootManifest) ? rootManifest : modelNested;
         if (!File.Exists(path)) return Task.FromResult<RepoVersion?>(null);
         var json = File.ReadAllText(path);
         _rawManifest = json;

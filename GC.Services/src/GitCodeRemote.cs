@@ -283,8 +283,8 @@ public sealed partial class GitCodeRemote : IModelRemote
     public async Task<byte[]?> DownloadPackageAsync(RepoPackage package, CancellationToken ct)
     {
         // 1) 发布清单里直接写了完整 URL（有可能指向 Release 附件）
-        var url = await TryFetchAsync(package.Url, package.Sha256, ct).ConfigureAwait(false);
-        if (url is not null) return url;
+        var fromUrl = await TryFetchAsync(package.Url, package.Sha256, ct).ConfigureAwait(false);
+        if (fromUrl is not null) return fromUrl;
 
         // 2) 按候选文件路径逐个解析直链并下载
         foreach (var rel in LauncherArtifacts.CandidateFiles(package.Rid, package.Dir, package.Path, package.Name, _launcherVersion))

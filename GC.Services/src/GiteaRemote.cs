@@ -218,7 +218,7 @@ public sealed class GiteaRemote : IModelRemote
         {
             return;
         }
-        string url = $"{RepoRepoContentsUrl()}/{apiPath}";
+        string url = $"{RepoContentsUrl()}/{apiPath}";
         List<(string ApiPath, string RelPrefix)> dirs = new();
 
         string body;
@@ -271,7 +271,7 @@ public sealed class GiteaRemote : IModelRemote
         }
     }
 
-    private string RepoRepoContentsUrl() => $"{RepoApi}/contents";
+    private string RepoContentsUrl() => $"{RepoApi}/contents";
 
     private static void AddFile(JsonElement item, string relPrefix, List<RepoEntry> sink)
     {
