@@ -55,15 +55,15 @@ internal static class FlutterShell
         // below.
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Stop(_backend);
 
-        var ui2 = Start(ui, null, dir);
-        if (ui2 is null)
+        var shell = Start(ui, null, dir);
+        if (shell is null)
         {
             Stop(_backend);
             _backend = null;
             return false;
         }
 
-        ui2.WaitForExit();
+        shell.WaitForExit();
         Stop(_backend);
         _backend = null;
         return true;

@@ -14,7 +14,7 @@ internal static class FlutterShell
     /// Default port, used both for the probe of an already running service and as the first
     /// candidate when GC_UI_PORT is empty.
     /// </summary>
-    private const int Port = 17890;
+    private const int Port = GcUiContract.DefaultPort;
     private static readonly HttpClient Http = SharedHttpClientFactory.GetDefault();
     private static WebApplication? _backend;
 

@@ -45,7 +45,7 @@ public sealed class PlayerWindow : Window
     {
         _model = model;
         Title = package.LocalizedName;
-        Width = 1240;
+        Width = BaseWidth;
         Height = 820;
         MinWidth = 1000;
         MinHeight = 680;
@@ -149,7 +149,6 @@ public sealed class PlayerWindow : Window
             [Grid.ColumnProperty] = 1
         };
         _helpButton.Click += (_, _) => ShowHelp(package, barBg, barBorder, barText, btnText, frameBg);
-        var helpButton = _helpButton;
 
         var (minButton, _) = MakeTitleButton(2, "M2,5 L8,5");
         var (maximizeButton, maximizeGlyph) = MakeTitleButton(3, "M2.2,2.2 L7.8,2.2 L7.8,7.8 L2.2,7.8 Z");
@@ -177,7 +176,7 @@ public sealed class PlayerWindow : Window
             {
                 ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto,Auto,Auto,Auto"),
                 Margin = new Thickness(0, 0, 10, 0),
-                Children = { _titleText, helpButton, minButton, maximizeButton, closeBtn }
+                Children = { _titleText, _helpButton, minButton, maximizeButton, closeBtn }
             }
         };
         titleBar.PointerPressed += OnTitleBarPointerPressed;
@@ -206,7 +205,7 @@ public sealed class PlayerWindow : Window
             Child = root
         };
         Content = frame;
-        _frame = (Border)Content;
+        _frame = frame;
 
         PropertyChanged += (_, e) =>
         {
@@ -325,7 +324,7 @@ public sealed class PlayerWindow : Window
     private void ShowHelp(ModelPackage package, Color barBg, Color barBorder,
                           Color barText, Color btnText, Color frameBg)
     {
-        var country = IsEnglish() ? "en" : "zh-CN";
+        var language = IsEnglish() ? "en" : "zh-CN";
         var title = IsEnglish() ? "How to use" : "如何使用";
         var sections = new List<(string? Heading, List<string> Lines)>(); // Heading==null → 无小标题的那段
         var helpFile = Path.Combine(package.DataDirectory, "help.json");
@@ -335,8 +334,8 @@ public sealed class PlayerWindow : Window
             {
                 using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(helpFile));
                 var jsonRoot = doc.RootElement;
-                // 取 country 段；没有就回退 zh-CN，再不行就用根本身
-                var b = jsonRoot.TryGetProperty(country, out var v1) ? v1
+                // 取 language 段；没有就回退 zh-CN，再不行就用根本身
+                var b = jsonRoot.TryGetProperty(language, out var v1) ? v1
                       : jsonRoot.TryGetProperty("zh-CN", out var v2) ? v2 : jsonRoot;
                 if (b.TryGetProperty("title", out var t))
                 {
