@@ -333,7 +333,7 @@ public static class LauncherUpdater
             };
             // Written before the supervisor check, so apply-request.json always exists once a
             // download succeeds. ScheduleApply uses it to pick the supervisor path.
-            Json.Write(Path.Combine(updateRoot, "apply-request.json"), request);
+            Json.Write(Path.Combine(updateRoot, SavedogFiles.ApplyRequest), request);
 
             string? staged = null;
             // Without the supervisor, the package is extracted here and the script marker is
@@ -365,7 +365,7 @@ public static class LauncherUpdater
                 request.PackageName = packageName;
                 // The request is rewritten so its PackageName matches the name the script will
                 // install.
-                Json.Write(Path.Combine(updateRoot, "apply-request.json"), request);
+                Json.Write(Path.Combine(updateRoot, SavedogFiles.ApplyRequest), request);
                 staged = Path.Combine(payload, packageRoot);
                 // Lines are KEY=VALUE, read by ReadMarker and both scripts. INSTALL_REL is
                 // required by the scripts. PLATFORM decides which old builds are cleaned.
@@ -411,7 +411,7 @@ public static class LauncherUpdater
         }
 
         // 优先使用 GC-SAVEDOG 监管模式
-        if (File.Exists(Path.Combine(paths.UpdateRoot, "apply-request.json")))
+        if (File.Exists(Path.Combine(paths.UpdateRoot, SavedogFiles.ApplyRequest)))
         {
             if (SavedogLauncher.TryStart(paths, Environment.ProcessId, out var savedogError))
             {
@@ -472,7 +472,7 @@ public static class LauncherUpdater
         if (Environment.GetEnvironmentVariable("EMS_SELFTEST") == "1") return false;
         if (Environment.GetEnvironmentVariable("EMS_NO_SELF_UPDATE") == "1") return false;
 
-        var savedogReq = Path.Combine(paths.UpdateRoot, "apply-request.json");
+        var savedogReq = Path.Combine(paths.UpdateRoot, SavedogFiles.ApplyRequest);
         if (File.Exists(savedogReq))
         {
             var savedogApply = Json.Read<SavedogRequest>(savedogReq);

@@ -96,7 +96,7 @@ public static class SavedogLauncher
         try
         {
             // 必须存在 apply-request.json 后才启动桌面端
-            var bundle = Path.Combine(paths.UpdateRoot, "apply-request.json");
+            var bundle = Path.Combine(paths.UpdateRoot, SavedogFiles.ApplyRequest);
             // The request file is checked before anything is started. Without it, no process is
             // launched.
             if (!File.Exists(bundle))
@@ -155,8 +155,8 @@ public static class SavedogLauncher
     }
 
     public static SavedogState? ReadState(AppPaths paths)
-        => Json.Read<SavedogState>(Path.Combine(paths.UpdateRoot, "state.json"));
+        => Json.Read<SavedogState>(Path.Combine(paths.UpdateRoot, SavedogFiles.State));
 
     public static LastGoodVersion? ReadLastGood(AppPaths paths)
-        => Json.Read<LastGoodVersion>(Path.Combine(paths.UpdateRoot, "last-good.json"));
+        => Json.Read<LastGoodVersion>(Path.Combine(paths.UpdateRoot, SavedogFiles.LastGood));
 }

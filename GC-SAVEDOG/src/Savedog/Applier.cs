@@ -27,7 +27,7 @@ internal sealed class Applier
     public int Run()
     {
         var updateDir = Path.GetFullPath(_options.UpdateDir);
-        var requestPath = Path.Combine(updateDir, "apply-request.json");
+        var requestPath = Path.Combine(updateDir, SavedogFiles.ApplyRequest);
         if (!File.Exists(requestPath))
         {
             return Fail(updateDir, "找不到更新申请 apply-request.json",
@@ -816,7 +816,7 @@ internal sealed class Applier
     {
         try
         {
-            Json.Write(Path.Combine(updateDir, "state.json"), state);
+            Json.Write(Path.Combine(updateDir, SavedogFiles.State), state);
         }
         catch (Exception ex)
         {
@@ -845,13 +845,13 @@ internal sealed class Applier
     }
 
     private static LastGoodVersion? ReadLastGood(string updateDir)
-        => Json.Read<LastGoodVersion>(Path.Combine(updateDir, "last-good.json"));
+        => Json.Read<LastGoodVersion>(Path.Combine(updateDir, SavedogFiles.LastGood));
 
     private static void WriteLastGood(string updateDir, string version, string packageName)
     {
         try
         {
-            Json.Write(Path.Combine(updateDir, "last-good.json"),
+            Json.Write(Path.Combine(updateDir, SavedogFiles.LastGood),
                 new LastGoodVersion { Version = version, PackageName = packageName });
         }
         catch

@@ -76,7 +76,7 @@ internal static class Program
 
         // The log lives inside the update folder, so a relative --update also decides where the
         // log goes.
-        var log = new Log(Path.Combine(Path.GetFullPath(update), "savedog.log"));
+        var log = new Log(Path.Combine(Path.GetFullPath(update), SavedogFiles.Log));
         var applier = new Applier(options, log);
         int code = applier.Run();
 
@@ -87,7 +87,7 @@ internal static class Program
             // empty strings.
             if (options.DryRun)
             {
-                var request = Json.Read<SavedogRequest>(Path.Combine(Path.GetFullPath(update), "apply-request.json"));
+                var request = Json.Read<SavedogRequest>(Path.Combine(Path.GetFullPath(update), SavedogFiles.ApplyRequest));
                 Console.WriteLine(Json.Serialize(new SavedogState
                 {
                     Status = code == 0 ? "checked" : "failed",
@@ -102,7 +102,7 @@ internal static class Program
                 // This prints whatever state.json holds after the run, so it reflects the file
                 // rather than the code returned here.
                 Console.WriteLine(Json.Serialize(Json.Read<SavedogState>(
-                    Path.Combine(Path.GetFullPath(update), "state.json"))));
+                    Path.Combine(Path.GetFullPath(update), SavedogFiles.State))));
             }
         }
 
@@ -258,8 +258,8 @@ internal static class Program
         // The status folder defaults to .GC/update under the current directory. A missing state,
         // last-good or health record shows up as null, not as an error.
         string dir = Path.GetFullPath(Option(opt, "update", ".GC/update"));
-        SavedogState? state = Json.Read<SavedogState>(Path.Combine(dir, "state.json"));
-        LastGoodVersion? lastGood = Json.Read<LastGoodVersion>(Path.Combine(dir, "last-good.json"));
+        SavedogState? state = Json.Read<SavedogState>(Path.Combine(dir, SavedogFiles.State));
+        LastGoodVersion? lastGood = Json.Read<LastGoodVersion>(Path.Combine(dir, SavedogFiles.LastGood));
         StartupHealth.HealthRecord? health = StartupHealth.Read(dir);
 
         if (Flag(opt, "json"))
